@@ -27,6 +27,15 @@ public sealed class InstalledAddonInfo
     public DateTime InstalledAtUtc { get; set; }
 }
 
+/// <summary>The steps of an addon install, in the order they run.</summary>
+public enum AddonPhase
+{
+    Connecting,
+    Downloading,
+    Verifying,
+    Installing
+}
+
 /// <summary>Where an install is, as reported to the UI while it runs.</summary>
 public readonly record struct AddonProgress(AddonPhase Phase, long BytesReceived, long TotalBytes);
 
