@@ -37,7 +37,7 @@ namespace ClipBowl.Setup
             {
                 try
                 {
-                    string here = Path.GetDirectoryName(Application.ExecutablePath);
+                    string here = SetupOptions.SetupFolder ?? Path.GetDirectoryName(Application.ExecutablePath);
                     if (string.IsNullOrEmpty(here)) return null;
                     string path = Path.Combine(here, "ClipBowl.exe");
                     // When the setup is itself named ClipBowl.exe, the sibling path is its own
@@ -289,13 +289,13 @@ namespace ClipBowl.Setup
 
         public static string StartMenuLink(bool allUsers)
         {
-            string programs = Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs);
+            string programs = SetupOptions.FolderPath(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs);
             return Path.Combine(programs, "ClipBowl.lnk");
         }
 
         public static string DesktopLink(bool allUsers)
         {
-            string desktop = Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory);
+            string desktop = SetupOptions.FolderPath(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory);
             return Path.Combine(desktop, "ClipBowl.lnk");
         }
 
