@@ -76,7 +76,7 @@ public static class GifPreview
                     delayCs < 2 ? DefaultDelayMs : delayCs * 10, ReadQuery(md, "/grctlext/Disposal"));
             }
 
-            // The logical screen from the header (bytes 6-9 after "GIF8?a"), else the first frame.
+            // The logical screen from the header (bytes 6-9, after the signature), else the first frame.
             int cw = 0, ch = 0;
             if (bytes.Length >= 10 && bytes[0] == 'G' && bytes[1] == 'I' && bytes[2] == 'F')
             {
