@@ -757,6 +757,21 @@ public partial class SettingsWindow : Window
         UpdateAddonCard();
     }
 
+    /// <summary>
+    /// Shows the one add-on row that matches the manager: progress while it is busy, installed
+    /// (with the Game clips tab) once the recorder is in, otherwise the idle Download row. The
+    /// error text belongs to the click handlers and is left as it is.
+    /// </summary>
+    private void UpdateAddonCard()
+    {
+        var busy = _addons.IsBusy;
+        var installed = _addons.IsGameRecorderInstalled;
+        AddonProgressRow.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        AddonInstalledRow.Visibility = !busy && installed ? Visibility.Visible : Visibility.Collapsed;
+        AddonIdleRow.Visibility = !busy && !installed ? Visibility.Visible : Visibility.Collapsed;
+        GameClipsTab.Visibility = installed ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     /// <summary>The one-time Download / Install & Enable click.</summary>
     private async void AddonDownloadButton_Click(object sender, RoutedEventArgs e)
     {
