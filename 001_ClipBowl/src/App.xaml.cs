@@ -82,7 +82,7 @@ public partial class App : Application
         _dock = new DockWindow(_storage, _settings, _monitor);
         _dock.WarmThumbnails();
 
-        _addons = new AddonManager();
+        _addons = new AddonManager(_settings);
         _tray = new TrayIconService(_dock.ToggleFromTray, _dock.SnipWithDockHidden, OpenSettings,
             SetSafeRender, Shutdown);
         _tray.SetSafeRenderChecked(_settings.Current.DisableHardwareAcceleration);
