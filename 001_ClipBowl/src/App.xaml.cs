@@ -25,7 +25,7 @@ namespace ClipBowl;
 /// </summary>
 public partial class App : Application
 {
-    /// <summary>WPF's render-failure HRESULTs share this facility, e.g. UCEERR_RENDERTHREADFAILURE 0x88980406.</summary>
+    /// <summary>High word of WPF's rendering-failure HRESULTs (FACILITY_WGX), e.g. UCEERR_RENDERTHREADFAILURE 0x88980406.</summary>
     private const int RenderFailureFacility = 0x8898;
 
     /// <summary>Set first thing in OnStartup, before any window exists.</summary>
