@@ -97,11 +97,7 @@ public partial class App : Application
     /// <summary>Opens the image editor on an image clip, reusing the open editor.</summary>
     public void OpenScreenshotEditor(ClipItem item)
     {
-        if (_editor is null)
-        {
-            _editor = new EditorWindow(_storage, _settings, _monitor);
-            _editor.Closed += (_, _) => _editor = null;
-        }
+        _editor ??= ForgetOnClose(new EditorWindow(_storage, _settings, _monitor), () => _editor = null);
         _editor.OpenFor(item);
         ShowAndActivate(_editor);
     }
@@ -109,11 +105,7 @@ public partial class App : Application
     /// <summary>Opens the GIF editor on a one-GIF files clip, reusing the open editor.</summary>
     public void OpenGifEditor(ClipItem item)
     {
-        if (_gifEditor is null)
-        {
-            _gifEditor = new GifEditorWindow(_storage, _settings, _monitor);
-            _gifEditor.Closed += (_, _) => _gifEditor = null;
-        }
+        _gifEditor ??= ForgetOnClose(new GifEditorWindow(_storage, _settings, _monitor), () => _gifEditor = null);
         _gifEditor.OpenFor(item);
         ShowAndActivate(_gifEditor);
     }
@@ -121,12 +113,16 @@ public partial class App : Application
     /// <summary>Opens the settings window, or brings the open one forward.</summary>
     public void OpenSettings()
     {
-        if (_settingsWindow is null)
-        {
-            _settingsWindow = new SettingsWindow(_settings, _storage, _addons, _recorder);
-            _settingsWindow.Closed += (_, _) => _settingsWindow = null;
-        }
+        _settingsWindow ??= ForgetOnClose(new SettingsWindow(_settings, _storage, _addons, _recorder),
+            () => _settingsWindow = null);
         ShowAndActivate(_settingsWindow);
+    }
+
+    /// <summary>Runs <paramref name="forget"/> (which clears the window's field) once it closes.</summary>
+    private static T ForgetOnClose<T>(T window, Action forget) where T : Window
+    {
+        window.Closed += (_, _) => forget();
+        return window;
     }
 
     /// <summary>Shows a window (a no-op when it is up), restores it if minimised and activates it.</summary>
@@ -203,7 +199,7 @@ public partial class App : Application
         _hotkeys.Dispose();
         _tray.Dispose();
         _settings.Flush();
-        // Shutdown may already have closed every window; closing the dock twice is harmless.
+        // On Quit, Shutdown has closed every window already; a second Close is caught.
         try { _dock.Close(); } catch (Exception) { }
     }
 }
