@@ -37,6 +37,9 @@ public partial class App : Application
     /// </summary>
     public bool ForcedSafeRender { get; private set; }
 
+    /// <summary>The shared settings, for the services that the snip overlay starts statically.</summary>
+    public SettingsService Settings => _settings;
+
     // One instance each, created in OnStartup and passed to every window that needs them.
     private SettingsService _settings = null!;
     private StorageService _storage = null!;

@@ -9,10 +9,8 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
-using System.Text.Json;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ClipBowl.Models;
 using ClipBowl.Services.Addons;
 using ClipBowl.Services.GameRecorder;
 using ClipBowl.UI;
@@ -95,28 +93,9 @@ public static class RecordingService
         }
     }
 
-    /// <summary>
-    /// The format picked in the settings window, which saves it to settings.json at once. No
-    /// static path leads to the app's settings object, so the saved file is read.
-    /// </summary>
-    private static bool WantsMp4()
-    {
-        try
-        {
-            var file = Path.Combine(SettingsService.DataDir, "settings.json");
-            if (!File.Exists(file))
-                return false;
-            using var json = JsonDocument.Parse(File.ReadAllText(file));
-            return json.RootElement.TryGetProperty(nameof(AppSettings.RecordingFormat), out var format)
-                && format.ValueKind == JsonValueKind.String
-                && string.Equals(format.GetString(), "Mp4", StringComparison.OrdinalIgnoreCase);
-        }
-        catch (Exception ex)
-        {
-            Log.Warn($"Recording: the format setting is unreadable, recording a GIF: {ex.Message}");
-            return false;
-        }
-    }
+    /// <summary>The format picked in the settings window: only "Mp4", in any case, means MP4.</summary>
+    private static bool WantsMp4() =>
+        string.Equals(App.Instance.Settings.Current.RecordingFormat, "Mp4", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A new file in DataDir\RecordTemp named from the time, with -2, -3… on a clash.</summary>
     private static string NewFilePath(string extension)
