@@ -2,10 +2,11 @@
  * Installs and removes the game recorder add-on, which is ffmpeg. The install reads the add-on
  * feed beside the maker's address, downloads the published package into a temporary file under
  * DataDir with progress, checks its size and SHA-256, unpacks it into a staging folder and moves
- * that folder into place with an InstalledAddonInfo record already inside, so the add-on appears
- * whole or not at all. Any failure or a cancel deletes the temporary and staging files and ends
- * with a short reason for the user. A successful install also switches the recorder on ("Install
- * & Enable"). StateChanged is raised on the thread that created the manager, the UI thread.
+ * the folder holding ffmpeg.exe into place with an InstalledAddonInfo record already inside, so
+ * the add-on appears whole or not at all. Any failure or a cancel deletes the temporary and
+ * staging files and ends with a short reason for the user. A successful install also switches the
+ * recorder on ("Install & Enable"). StateChanged is raised on the thread that created the
+ * manager, the UI thread.
  */
 using System.IO.Compression;
 using System.Net.Http;
@@ -135,23 +136,26 @@ public sealed class AddonManager
 
             failure = "Couldn't install the add-on. See clipbowl.log for details.";
             progress.Report(new AddonProgress(AddonPhase.Installing, 0, 0));
-            // The package is a zip with ffmpeg.exe at its top level (anything else in it, such as
-            // licence files, goes beside it).
+            // The package is a zip holding ffmpeg.exe, at its top level or in a sub-folder (ffmpeg
+            // builds ship it in "<build>\bin"); the folder that holds it, with the DLLs beside it,
+            // becomes the add-on's folder.
             await Task.Run(() => ZipFile.ExtractToDirectory(download, staging), ct);
-            if (!File.Exists(Path.Combine(staging, "ffmpeg.exe")))
+            string? exe = Directory.EnumerateFiles(staging, "ffmpeg.exe", SearchOption.AllDirectories).FirstOrDefault();
+            if (exe is null)
             {
                 Log.Warn("AddonManager: the package holds no ffmpeg.exe.");
                 return new AddonInstallResult(false, failure);
             }
+            string payload = Path.GetDirectoryName(exe)!;
             var record = new InstalledAddonInfo { Version = manifest.Version, InstalledAtUtc = DateTime.UtcNow };
-            File.WriteAllText(Path.Combine(staging, RecordFileName),
+            File.WriteAllText(Path.Combine(payload, RecordFileName),
                 JsonSerializer.Serialize(record, new JsonSerializerOptions { WriteIndented = true }));
 
             // Last point where a cancel still counts; after the move the add-on is installed.
             ct.ThrowIfCancellationRequested();
             // A folder without a record is a broken earlier install, not the add-on.
             if (Directory.Exists(GameRecorderDir)) Directory.Delete(GameRecorderDir, recursive: true);
-            Directory.Move(staging, GameRecorderDir);
+            Directory.Move(payload, GameRecorderDir);
             Log.Info($"AddonManager: game recorder {manifest.Version} installed.");
 
             // "Install & Enable": the recorder starts watching through SettingsChanged.
