@@ -124,14 +124,16 @@ public sealed class GameDetector : IDisposable
     }
 
     /// <summary>
-    /// The window's monitor as ddagrab's output_idx: DXGI numbers the outputs in the display
-    /// order that Screen.AllScreens follows too.
+    /// The window's monitor as ddagrab's output_idx. DXGI gives the output that shows the primary
+    /// desktop index 0 (IDXGIAdapter::EnumOutputs), while Screen.AllScreens need not list the
+    /// primary first; the other monitors follow in the order Screen.AllScreens lists them.
     /// </summary>
     private static int MonitorIndexOf(IntPtr hwnd)
     {
         var screen = System.Windows.Forms.Screen.FromHandle(hwnd);
-        int index = Array.FindIndex(System.Windows.Forms.Screen.AllScreens, s => s.DeviceName == screen.DeviceName);
-        return Math.Max(0, index);
+        if (screen.Primary) return 0;
+        var others = System.Windows.Forms.Screen.AllScreens.Where(s => !s.Primary).ToList();
+        return others.FindIndex(s => s.DeviceName == screen.DeviceName) + 1;
     }
 
     private static uint OwnerPid(IntPtr hwnd)
