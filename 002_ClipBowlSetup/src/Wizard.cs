@@ -175,6 +175,10 @@ namespace ClipBowl.Setup
                 o.RemoveData = removeData.Checked;
                 Run("Removing ClipBowl", delegate(InstallEngine engine) { engine.Uninstall(o); }, delegate(string problems)
                 {
+                    // The engine deletes this uninstaller and its folder about two seconds after
+                    // it ends, which works only once this process has gone: close at once unless
+                    // there is something to read.
+                    if (problems.Length == 0) { Close(); return; }
                     ShowPage("ClipBowl was removed", "Close", null, delegate { Close(); },
                         Place(new Label(), 0, 0, 512, 200, "Your saved game clips in Videos were left alone." + Environment.NewLine + problems));
                 });
