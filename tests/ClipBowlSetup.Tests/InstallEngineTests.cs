@@ -51,7 +51,11 @@ namespace ClipBowl.Setup.Tests
 
             Assert.Equal(new byte[] { 77, 90, 1, 2 }, File.ReadAllBytes(o.ExePath));
             Assert.True(File.Exists(o.UninstallerPath));
-            Assert.Contains(o.ExePath, Encoding.Default.GetString(File.ReadAllBytes(InstallEngine.StartMenuLink(false))));
+            // A shell reads the target at LinkInfo's (after the 76-byte header) LocalBasePathOffset
+            // (+16, ANSI) and LocalBasePathOffsetUnicode (+28), each ending in a NUL.
+            byte[] link = File.ReadAllBytes(InstallEngine.StartMenuLink(false));
+            Assert.Equal(o.ExePath + "\0", Encoding.Default.GetString(link, 0x4C + BitConverter.ToInt32(link, 0x4C + 16), Encoding.Default.GetByteCount(o.ExePath) + 1));
+            Assert.Equal(o.ExePath + "\0", Encoding.Unicode.GetString(link, 0x4C + BitConverter.ToInt32(link, 0x4C + 28), o.ExePath.Length * 2 + 2));
             Assert.True(File.Exists(InstallEngine.DesktopLink(false)));
             Assert.Equal("\"" + o.ExePath + "\"", RunValue());
             using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(UninstallKey + @"\ClipBowl"))
