@@ -130,9 +130,10 @@ public static class ScrollingCaptureService
                     break;
                 }
 
-                // The rows the scroll uncovered are the bottom 'offset' rows of the new frame.
+                // The rows the scroll uncovered are the bottom 'offset' rows of the new frame; at the
+                // height cap only their top part is kept, so it still joins the image above.
                 int rows = Math.Min(offset, MaxHeight - height);
-                image.Write(next, (h - rows) * rowBytes, rows * rowBytes);
+                image.Write(next, (h - offset) * rowBytes, rows * rowBytes);
                 height += rows;
                 previous = next;
 
