@@ -798,6 +798,9 @@ public partial class SettingsWindow : Window
             if (!IsLoaded) return;
             if (result.Success)
             {
+                // The manager switched the recorder on ("Install & Enable"); the switch shows it,
+                // so the tab's next switch change doesn't write the old value back.
+                GrEnabledSwitch.IsChecked = true;
                 GameClipsTab.IsSelected = true;
                 return;
             }
