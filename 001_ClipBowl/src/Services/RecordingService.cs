@@ -230,7 +230,8 @@ public static class RecordingService
         args.Append("-map 0:v ");
         if (audio != null)
             args.Append("-map 1:a -c:a aac -b:a 160k ");
-        args.Append($"-c:v libx264 -preset veryfast -crf 23 -pix_fmt yuv420p \"{path}\"");
+        // -t ends ffmpeg at the limit on its own too, should the app quit before it stops it.
+        args.Append($"-c:v libx264 -preset veryfast -crf 23 -pix_fmt yuv420p -t {MaxSeconds + 1} \"{path}\"");
 
         var tail = new Queue<string>();
         Log.Info("Recording: ffmpeg " + args);
