@@ -47,14 +47,12 @@ public sealed class SettingsService
 
     private static string SettingsPath => Path.Combine(DataDir, "settings.json");
 
-    private readonly Dispatcher _dispatcher;
     /// <summary>Restarted by every SaveDeferred, so a drag's changes are written once it pauses.</summary>
     private readonly DispatcherTimer _deferred;
 
     public SettingsService()
     {
-        _dispatcher = Dispatcher.CurrentDispatcher;
-        _deferred = new DispatcherTimer(DispatcherPriority.Background, _dispatcher)
+        _deferred = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(500)
         };
@@ -114,14 +112,6 @@ public sealed class SettingsService
     private void Commit()
     {
         Write();
-        if (_dispatcher.CheckAccess())
-            RaiseChanged();
-        else
-            _dispatcher.BeginInvoke(new Action(RaiseChanged));
-    }
-
-    private void RaiseChanged()
-    {
         try { SettingsChanged?.Invoke(); }
         catch (Exception ex) { Log.Error("SettingsChanged handler failed", ex); }
     }
