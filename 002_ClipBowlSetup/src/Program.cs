@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace ClipBowl.Setup
 {
@@ -29,13 +30,25 @@ namespace ClipBowl.Setup
             return 0;
         }
 
-        /// <summary>The options to uninstall with: the uninstaller is the copy of the setup
-        /// that Install wrote into the app's folder, so that folder is the one removed.</summary>
+        /// <summary>The options to uninstall with: the folder the Apps-and-features entry
+        /// names, else this uninstaller's own folder, since Install writes it there.</summary>
         public static SetupOptions Installed()
         {
             SetupOptions o = new SetupOptions();
-            o.Directory = Path.GetDirectoryName(Application.ExecutablePath);
+            o.Directory = RegisteredLocation(false) ?? RegisteredLocation(true) ?? Path.GetDirectoryName(Application.ExecutablePath);
             return o;
+        }
+
+        /// <summary>InstallLocation of the per-user or machine-wide entry, or null.</summary>
+        private static string RegisteredLocation(bool allUsers)
+        {
+            try
+            {
+                using (RegistryKey root = SetupOptions.UninstallRoot(allUsers, false))
+                using (RegistryKey entry = root == null ? null : root.OpenSubKey("ClipBowl"))
+                    return entry == null ? null : entry.GetValue("InstallLocation") as string;
+            }
+            catch { return null; }
         }
 
         private static bool HasArg(string[] args, string name)
