@@ -93,6 +93,15 @@ namespace ClipBowl.Setup.Tests
         }
 
         [Fact]
+        public void TheUninstallFlowTakesTheFolderTheEntryNames()
+        {
+            SetupOptions o = Options();
+            new InstallEngine().Install(o);
+
+            Assert.Equal(o.Directory, Program.Installed().Directory);
+        }
+
+        [Fact]
         public void InstallWithoutAPayloadFailsBeforeWritingTheApp()
         {
             File.Delete(_payload);
