@@ -33,6 +33,12 @@ public sealed class AppSettings
     public bool ClearHistoryOnRestart { get; set; }
     /// <summary>True = software rendering.</summary>
     public bool DisableHardwareAcceleration { get; set; }
+    /// <summary>
+    /// The add-on feed AddonManager installs from. It defaults to the feed under the maker's
+    /// address that the installer writes into the uninstall entry (URLInfoAbout,
+    /// https://welvovio.example/clipbowl/); stubs/addon-feed.ps1 serves a stand-in.
+    /// </summary>
+    public string AddonFeedUrl { get; set; } = "https://welvovio.example/clipbowl/addons.json";
     /// <summary>The game recorder's settings; never null.</summary>
     public GameRecorderSettings GameRecorder { get; set; } = new();
 }

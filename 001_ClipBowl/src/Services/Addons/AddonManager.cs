@@ -1,6 +1,6 @@
 /*
  * Installs and removes the game recorder add-on, which is ffmpeg. The install reads the add-on
- * feed beside the maker's address, downloads the published package into a temporary file under
+ * feed at the address settings.json gives (AddonFeedUrl, the maker's by default), downloads the published package into a temporary file under
  * DataDir with progress, checks its size and SHA-256, unpacks it into a staging folder and moves
  * the folder holding ffmpeg.exe into place with an InstalledAddonInfo record already inside, so
  * the add-on appears whole or not at all. Any failure or a cancel deletes the temporary and
@@ -23,12 +23,6 @@ namespace ClipBowl.Services.Addons;
 /// </summary>
 public sealed class AddonManager
 {
-    /// <summary>
-    /// The add-on feed. It sits under the maker's address that the installer writes into the
-    /// uninstall entry (URLInfoAbout, https://welvovio.example/clipbowl/).
-    /// </summary>
-    public const string FeedUrl = "https://welvovio.example/clipbowl/addons.json";
-
     /// <summary>Name of the InstalledAddonInfo record kept beside the add-on's files.</summary>
     private const string RecordFileName = "addon.json";
 
@@ -86,14 +80,15 @@ public sealed class AddonManager
             DeleteQuietly(download, staging);
 
             progress.Report(new AddonProgress(AddonPhase.Connecting, 0, 0));
-            var feed = await Http.GetFromJsonAsync<AddonFeed>(FeedUrl, ct);
+            string feedUrl = _settings.Current.AddonFeedUrl;
+            var feed = await Http.GetFromJsonAsync<AddonFeed>(feedUrl, ct);
             var manifest = feed?.GameRecorder;
             if (manifest is null || string.IsNullOrWhiteSpace(manifest.Url))
                 return new AddonInstallResult(false, "The game recorder isn't available for download right now.");
 
             failure = "The download failed. Check your connection and try again.";
             // A relative Url in the feed is taken relative to the feed itself.
-            var packageUri = new Uri(new Uri(FeedUrl), manifest.Url);
+            var packageUri = new Uri(new Uri(feedUrl), manifest.Url);
             using (var response = await Http.GetAsync(packageUri, HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 response.EnsureSuccessStatusCode();
