@@ -1,10 +1,11 @@
 /*
- * Records a screen region with the recording bar on screen, until the bar's Stop or the time
- * limit, then closes the bar and puts the file onto the clipboard as a file drop, so the clipboard
- * monitor adds it to the history. The MP4 format runs the game recorder add-on's ffmpeg (gdigrab,
- * plus the PC's sound when a loopback device exists) and stops it with 'q'; without the add-on,
- * and for any other format, a worker captures GIF frames at a modest rate, scaled down when the
- * region is large, and GifWriter writes them. Files are made in DataDir\RecordTemp.
+ * Records a screen region, once the closed snip overlay has left the screen, with the recording
+ * bar on screen until the bar's Stop or the time limit, then closes the bar and puts the file onto
+ * the clipboard as a file drop, so the clipboard monitor adds it to the history. The MP4 format
+ * runs the game recorder add-on's ffmpeg (gdigrab, plus the PC's sound when a loopback device
+ * exists) and stops it with 'q'; without the add-on, and for any other format, a worker captures
+ * GIF frames at a modest rate, scaled down when the region is large, and GifWriter writes them.
+ * Files are made in DataDir\RecordTemp.
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -34,6 +35,11 @@ public static class RecordingService
     private const int StopTimeoutMs = 5000;
     /// <summary>ffmpeg stderr lines kept for the log when a recording fails.</summary>
     private const int StderrTailLines = 20;
+    /// <summary>
+    /// Wait before the first capture: the snip overlay has closed, but the compositor may still
+    /// show it for a moment, as the dock waits out its hide (HideMs) before a snip.
+    /// </summary>
+    private const int OverlayGoneMs = 120;
 
     /// <summary>Set while a recording runs; a second start meanwhile is ignored.</summary>
     private static bool _recording;
@@ -58,6 +64,7 @@ public static class RecordingService
         string? path = null;
         try
         {
+            await Task.Delay(OverlayGoneMs);
             bool mp4 = WantsMp4();
             if (mp4 && !File.Exists(AddonManager.FfmpegPath))
             {

@@ -1,11 +1,11 @@
 /*
  * Captures a screen region while the content under it scrolls, and stitches the frames into one
- * tall image. The worker parks the cursor on the region's centre, captures a frame, sends
- * mouse-wheel input, waits for the content to settle and captures again. Each new frame is placed
- * by its overlap with the one before: rows are hashed and the shift whose rows agree best is the
- * scroll offset, and the rows it uncovered go under the image. It stops when a frame brings
- * nothing new or no overlap is found, or at the height and step caps, and the image goes onto the
- * clipboard the way a plain snip does.
+ * tall image. Once the closed snip overlay has left the screen, the worker parks the cursor on the
+ * region's centre, captures a frame, sends mouse-wheel input, waits for the content to settle and
+ * captures again. Each new frame is placed by its overlap with the one before: rows are hashed and
+ * the shift whose rows agree best is the scroll offset, and the rows it uncovered go under the
+ * image. It stops when a frame brings nothing new or no overlap is found, or at the height and
+ * step caps, and the image goes onto the clipboard the way a plain snip does.
  */
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
@@ -26,6 +26,11 @@ public static class ScrollingCaptureService
     private const double StepShare = 0.5;
     /// <summary>A shift counts as the offset only when at least this share of overlapping rows agree.</summary>
     private const double MinRowAgreement = 0.75;
+    /// <summary>
+    /// Wait before the first capture: the snip overlay has closed, but the compositor may still
+    /// show it for a moment, as the dock waits out its hide (HideMs) before a snip.
+    /// </summary>
+    private const int OverlayGoneMs = 120;
     /// <summary>Pause after a wheel step before the frame is read, and between settle checks.</summary>
     private const int SettleMs = 90;
     /// <summary>Smooth scrolling is waited out for at most this many checks.</summary>
@@ -85,6 +90,7 @@ public static class ScrollingCaptureService
     {
         try
         {
+            await Task.Delay(OverlayGoneMs);
             // The worker builds the image; the clipboard write comes back to this (UI) thread.
             var image = await Task.Run(() => Stitch(rect));
             if (image != null && ScreenshotService.CopyImage(image))
