@@ -3,8 +3,9 @@
  * delays nor a loop. Each frame is read as Bgra32 and given its own palette of up to 256 colours:
  * the exact colours when it has that few, otherwise a median cut over a 15-bit colour histogram.
  * Pixels under half alpha become the transparent index. The indices are LZW-compressed with
- * variable-width codes into 255-byte sub-blocks. A run of the same frame object is written once,
- * shown for the run's whole time.
+ * variable-width codes into 255-byte sub-blocks. Every frame is written as an image of its own,
+ * shown for the one delay; a frame object given again keeps the palette and indices it got the
+ * time before.
  */
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -41,28 +42,29 @@ public static class GifWriter
             WriteHeader(output, screenW, screenH, loop);
             var quantizer = new Quantizer();
             byte[] pixels = Array.Empty<byte>(), indices = Array.Empty<byte>();
-            for (int i = 0; i < frames.Count;)
+            int delay = Math.Clamp(delayCs, 0, ushort.MaxValue);
+            BitmapSource? previous = null;
+            int colours = 0;
+            bool transparent = false;
+            foreach (var frame in frames)
             {
-                var frame = frames[i];
-                int run = 1;
-                while (i + run < frames.Count && ReferenceEquals(frames[i + run], frame))
-                    run++;
-                i += run;
-
                 int w = frame.PixelWidth, h = frame.PixelHeight;
-                if (pixels.Length < w * h * 4)
+                // A still screen hands the same frame object again: its indices are still in place.
+                if (!ReferenceEquals(frame, previous))
                 {
-                    pixels = new byte[w * h * 4];
-                    indices = new byte[w * h];
+                    if (pixels.Length < w * h * 4)
+                    {
+                        pixels = new byte[w * h * 4];
+                        indices = new byte[w * h];
+                    }
+                    // Premultiplied and other formats become straight Bgra32, as the palette wants.
+                    BitmapSource bgra = frame.Format == PixelFormats.Bgra32
+                        ? frame
+                        : new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+                    bgra.CopyPixels(new System.Windows.Int32Rect(0, 0, w, h), pixels, w * 4, 0);
+                    colours = quantizer.Quantize(pixels, w * h, indices, out transparent);
+                    previous = frame;
                 }
-                // Premultiplied and other formats become straight Bgra32, as the palette wants.
-                BitmapSource bgra = frame.Format == PixelFormats.Bgra32
-                    ? frame
-                    : new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-                bgra.CopyPixels(new System.Windows.Int32Rect(0, 0, w, h), pixels, w * 4, 0);
-
-                int colours = quantizer.Quantize(pixels, w * h, indices, out bool transparent);
-                int delay = (int)Math.Min(ushort.MaxValue, Math.Max(0L, (long)delayCs * run));
                 WriteImage(output, w, h, delay, quantizer.Palette, colours, transparent, indices);
             }
             output.WriteByte(0x3B); // trailer

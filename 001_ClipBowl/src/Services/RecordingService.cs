@@ -185,8 +185,8 @@ public static class RecordingService
     /// <summary>
     /// Captures frames at GifFps on a worker until <paramref name="stop"/> or the frame limit.
     /// Frames keep wall-clock time: a capture that ran late fills the slots it missed. An unchanged
-    /// screen repeats the previous frame object, which costs no memory and which the writer
-    /// merges into one longer frame.
+    /// screen repeats the previous frame object, which costs no memory; the writer still writes it
+    /// as a frame of its own.
     /// </summary>
     private static List<BitmapSource> CaptureFrames(System.Drawing.Rectangle rect, int w, int h, CancellationToken stop)
     {
