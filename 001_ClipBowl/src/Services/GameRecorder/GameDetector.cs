@@ -1,10 +1,10 @@
 /*
- * Notices when a game starts and ends by looking at the foreground window every two seconds on
- * the UI thread. A window counts as a game when it covers its whole monitor and its process has
- * loaded a 3-D graphics runtime; with DetectAnyFullscreen (read afresh on every look) covering
- * the monitor is enough. ClipBowl's own windows and the desktop never count. Only one session
- * runs at a time: while it runs only its window is watched, and when that window closes (which
- * it does when its process exits) GameStopped comes before any next GameStarted.
+ * Notices when a game starts and ends by looking at the foreground window every two seconds on the
+ * UI thread. A window counts as a game when its rectangle is exactly its monitor's and its process
+ * has loaded a 3-D graphics runtime; with DetectAnyFullscreen (read afresh on every look) filling
+ * the monitor is enough. ClipBowl's own windows and the desktop never count. Only one session runs
+ * at a time: while it runs only its window is watched, and when that window closes (which it does
+ * when its process exits) GameStopped comes before any next GameStarted.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -100,12 +100,16 @@ public sealed class GameDetector : IDisposable
         return new GameSession { ExeName = process.ProcessName, Hwnd = hwnd, MonitorIndex = MonitorIndexOf(hwnd) };
     }
 
-    /// <summary>True when the window's rectangle spans the whole monitor it is on.</summary>
+    /// <summary>
+    /// True when the window's rectangle is exactly the monitor it is on, as an exclusive-fullscreen
+    /// or borderless game's is. A maximized window's frame overhangs its monitor, so it doesn't
+    /// count, even where the work area is the whole monitor.
+    /// </summary>
     private static bool CoversItsMonitor(IntPtr hwnd)
     {
         if (!NativeMethods.GetWindowRect(hwnd, out var w) || !NativeMethods.TryGetMonitorRect(hwnd, out var m))
             return false;
-        return w.Left <= m.Left && w.Top <= m.Top && w.Right >= m.Right && w.Bottom >= m.Bottom;
+        return w.Left == m.Left && w.Top == m.Top && w.Right == m.Right && w.Bottom == m.Bottom;
     }
 
     /// <summary>
