@@ -1,12 +1,12 @@
 /*
  * Installs and removes the game recorder add-on, which is ffmpeg. The install reads the add-on
- * feed at the address settings.json gives (AddonFeedUrl, the maker's by default), downloads the published package into a temporary file under
- * DataDir with progress, checks its size and SHA-256, unpacks it into a staging folder and moves
- * the folder holding ffmpeg.exe into place with an InstalledAddonInfo record already inside, so
- * the add-on appears whole or not at all. Any failure or a cancel deletes the temporary and
- * staging files and ends with a short reason for the user. A successful install also switches the
- * recorder on ("Install & Enable"). StateChanged is raised on the thread that created the
- * manager, the UI thread.
+ * feed at the address settings.json gives (AddonFeedUrl, the maker's by default), downloads the
+ * published package into a temporary file under DataDir with progress, checks its size and
+ * SHA-256, unpacks it into a staging folder and moves the folder holding ffmpeg.exe into place
+ * with an InstalledAddonInfo record already inside, so the add-on appears whole or not at all. Any
+ * failure or a cancel deletes the temporary and staging files and ends with a short reason for the
+ * user. A successful install also switches the recorder on ("Install & Enable"). StateChanged is
+ * raised on the thread that created the manager, the UI thread.
  */
 using System.IO.Compression;
 using System.Net.Http;
