@@ -61,6 +61,11 @@ public sealed class ClipboardMonitor : IDisposable
     /// </summary>
     private long _captureSeq;
     private long _lastStoredSeq;
+    /// <summary>
+    /// The latest write queued on a reader and not yet begun, so the watchdog that abandons that
+    /// reader can queue it again on a fresh one.
+    /// </summary>
+    private (StaReader Reader, IDataObject Data)? _queuedWrite;
 
     // Pause-flag coordination (see PauseNextChange).
     private bool _pauseNext;
@@ -226,7 +231,8 @@ public sealed class ClipboardMonitor : IDisposable
     /// Writes <paramref name="data"/> to the clipboard after any pending capture. A copy
     /// still waiting on the debounce is read first, and the write is queued on the reader
     /// thread behind the reads already there. The pause is armed right before the write
-    /// and cancelled if the write fails.
+    /// and cancelled if the write fails. A write still waiting when its reader is abandoned
+    /// is queued again on the fresh reader, behind the reread.
     ///
     /// With no healthy reader, or when queueing fails, the write happens synchronously:
     /// nothing is queued behind a dead thread, and a synchronous write still beats losing
@@ -261,8 +267,15 @@ public sealed class ClipboardMonitor : IDisposable
                 {
                     // Synchronous: the pause must be armed on the UI thread, and BEFORE the
                     // write — otherwise the change notification could arrive with the pause
-                    // still clear and be captured as the user's copy.
-                    dispatcher.Invoke(PauseNextChange);
+                    // still clear and be captured as the user's copy. A reader abandoned while
+                    // this write waited writes nothing; its watchdog queued the latest write again.
+                    if (!dispatcher.Invoke(() =>
+                    {
+                        if (reader.Wedged) return false;
+                        if (ReferenceEquals(_queuedWrite?.Data, data)) _queuedWrite = null;
+                        PauseNextChange();
+                        return true;
+                    })) return;
                     // The true argument keeps the data on the clipboard after ClipBowl exits.
                     WpfClipboard.SetDataObject(data, true);
                 }
@@ -281,6 +294,10 @@ public sealed class ClipboardMonitor : IDisposable
             }))
             {
                 WriteNow(data);
+            }
+            else
+            {
+                _queuedWrite = (reader, data);
             }
         }
         catch (Exception)
@@ -438,6 +455,12 @@ public sealed class ClipboardMonitor : IDisposable
             // a wedge with nothing behind it costs no item, so no replay there.
             if (firstWedge && reader.HasBacklog && !_disposed)
                 ProcessClipboard();
+            // A paste queued behind the stuck read is written after that reread instead.
+            if (firstWedge && _queuedWrite is { } write && ReferenceEquals(write.Reader, reader))
+            {
+                _queuedWrite = null;
+                WriteAfterPendingCapture(write.Data);
+            }
         };
         watchdog.Start();
     }
