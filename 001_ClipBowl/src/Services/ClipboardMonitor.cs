@@ -491,8 +491,9 @@ public sealed class ClipboardMonitor : IDisposable
             if (item is not null)
                 ItemCaptured?.Invoke(item);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error("ClipboardMonitor.StorePayload failed", ex);
         }
     }
 
