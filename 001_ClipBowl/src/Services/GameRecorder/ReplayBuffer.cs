@@ -143,8 +143,10 @@ public sealed class ReplayBuffer : IDisposable
                 var encoder = encoders[i];
 
                 // Each attempt starts with an empty tail, so logged snapshots show only this
-                // encoder's output.
+                // encoder's output, and an empty buffer folder, so an earlier attempt's segments
+                // don't pass this one's first-segment check.
                 lock (_stderrTail) _stderrTail.Clear();
+                ResetBufferDir();
                 var args = BuildBufferArgs(encoder, mode, audioDevice);
                 Log.Info($"ReplayBuffer: trying {encoder} ({mode}) — ffmpeg {args}");
 
