@@ -290,16 +290,11 @@ namespace ClipBowl.UI
                 .ToList();
 
             // Position of the opened image among images whose files still exist. An image whose
-            // file is gone is not found here.
+            // file is gone is not found here, and the editor shows it as unavailable even when an
+            // earlier session was on screen.
             var index = images.FindIndex(i => i.Id == opened.Id);
             if (index < 0)
             {
-                // If a strip session is already open, keep it displayed rather than blanking.
-                if (_current != null)
-                {
-                    return;
-                }
-
                 ShowUnavailable();
                 return;
             }
