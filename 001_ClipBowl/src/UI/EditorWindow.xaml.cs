@@ -2712,8 +2712,9 @@ namespace ClipBowl.UI
                             Foreground = FrozenBrush(ann.Color),
                             TextTrimming = TextTrimming.None,
                             TextWrapping = TextWrapping.Wrap,
-                            // Wraps at the space left to the image's right edge (at least 48 px).
-                            MaxWidth = Math.Max(48, width - ann.X)
+                            // Wraps at the space left to the image's right edge (at least 80 px),
+                            // as TextAreaWidth does for the live label and its measured height.
+                            MaxWidth = Math.Max(80, width - ann.X)
                         };
                         Canvas.SetLeft(tb, ann.X);
                         Canvas.SetTop(tb, ann.Y);
