@@ -319,14 +319,19 @@ namespace ClipBowl.Setup
             catch { }
         }
 
-        private static void WriteUninstallEntry(SetupOptions o, int payloadBytes)
+        private void WriteUninstallEntry(SetupOptions o, int payloadBytes)
         {
             try
             {
                 using (RegistryKey root = SetupOptions.UninstallRoot(o.AllUsers, true))
-                using (RegistryKey key = root.CreateSubKey("ClipBowl"))
+                using (RegistryKey key = root == null ? null : root.CreateSubKey("ClipBowl"))
                 {
-                    if (key == null) return;
+                    // Without the Uninstall key there is no entry, and the finish page says so.
+                    if (key == null)
+                    {
+                        Say("  could not open the Apps and features list", 95);
+                        return;
+                    }
                     key.SetValue("DisplayName", "ClipBowl");
                     key.SetValue("DisplayIcon", o.ExePath);
                     key.SetValue("DisplayVersion", PayloadVersion(o.ExePath));
@@ -345,7 +350,7 @@ namespace ClipBowl.Setup
                     key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 }
             }
-            catch { }
+            catch (Exception error) { Say("  could not register with Apps and features: " + error.Message, 95); }
         }
 
         private static void RemoveUninstallEntry(bool allUsers)
