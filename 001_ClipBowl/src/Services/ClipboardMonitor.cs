@@ -269,9 +269,10 @@ public sealed class ClipboardMonitor : IDisposable
                     // write — otherwise the change notification could arrive with the pause
                     // still clear and be captured as the user's copy. A reader abandoned while
                     // this write waited writes nothing; its watchdog queued the latest write again.
+                    // A reader shut down by Dispose still writes what was queued before it.
                     if (!dispatcher.Invoke(() =>
                     {
-                        if (reader.Wedged) return false;
+                        if (reader.Wedged && !_disposed) return false;
                         if (ReferenceEquals(_queuedWrite?.Data, data)) _queuedWrite = null;
                         PauseNextChange();
                         return true;
