@@ -13,21 +13,21 @@ using Microsoft.Win32;
 namespace ClipBowl.Services;
 
 /// <summary>
-/// Whether ClipBowl launches at Windows sign-in - the one HKCU Run value
-/// (PLAN §18.9). It reads and writes the registry directly rather than going through
+/// Whether ClipBowl launches at Windows sign-in - the one HKCU Run value.
+/// It reads and writes the registry directly rather than going through
 /// <c>settings.json</c>.
 /// </summary>
 public static class StartupService
 {
-    /// <summary>PLAN §18.9: this exact Run-key path.</summary>
+    /// <summary>This exact Run-key path.</summary>
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    /// <summary>PLAN §18.9: this exact value name. A different name would register a second
+    /// <summary>This exact value name. A different name would register a second
     /// ClipBowl entry rather than replacing this one.</summary>
     private const string ValueName = "ClipBowl";
 
     /// <summary>
-    /// PLAN §18.9: does the Run value exist right now? Checked against the REGISTRY, not
+    /// Does the Run value exist right now? Checked against the REGISTRY, not
     /// against <c>settings.json</c> - see <see cref="Reconcile"/> for why the registry is
     /// the authority.
     /// </summary>
@@ -55,7 +55,7 @@ public static class StartupService
     }
 
     /// <summary>
-    /// The raw value the Run key holds right now (PLAN §18.9) - as written (typically
+    /// The raw value the Run key holds right now - as written (typically
     /// quoted), or null when there is no value or it could not be read.
     /// </summary>
     /// <remarks>
@@ -79,7 +79,7 @@ public static class StartupService
     }
 
     /// <summary>
-    /// Creates or deletes the <c>ClipBowl</c> Run value (PLAN §18.9): the full
+    /// Creates or deletes the <c>ClipBowl</c> Run value: the full
     /// <c>Environment.ProcessPath</c> quoted so a path with spaces survives. Deleting a
     /// value that is already absent succeeds.
     /// </summary>
@@ -120,13 +120,13 @@ public static class StartupService
             return false;
         }
 
-        // Read it straight back rather than assuming the write landed (PLAN §18.9), so a blocked Run key
+        // Read it straight back rather than assuming the write landed, so a blocked Run key
         // is surfaced instead of reported as success.
         return IsEnabled() == enabled;
     }
 
     /// <summary>
-    /// Brings <c>settings.json</c> in line with the Run key and repoints a stale entry (PLAN §18.9).
+    /// Brings <c>settings.json</c> in line with the Run key and repoints a stale entry.
     /// </summary>
     /// <remarks>
     /// <para>The Run key is what Windows reads at sign-in, so when the two disagree the key wins

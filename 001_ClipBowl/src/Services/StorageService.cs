@@ -21,7 +21,7 @@ namespace ClipBowl.Services;
 
 /// <summary>
 /// The clip history: in-memory list owned on the UI thread + <c>index.json</c>
-/// persistence + <c>store/</c> payload files (PLAN §12.4, §14.1).
+/// persistence + <c>store/</c> payload files.
 /// </summary>
 /// <remarks>
 /// Every public operation catches its own exceptions - the capture service and hotkeys
@@ -44,7 +44,7 @@ public sealed class StorageService
     /// </summary>
     private readonly List<ClipItem> _items = new();
 
-    // Set when index.json cannot be READ at startup (PLAN §14.1, §14.8). With it set, Persist
+    // Set when index.json cannot be READ at startup. With it set, Persist
     // retries the read first and writes NOTHING while it still fails: the in-memory history is
     // empty because the file COULD NOT BE READ, and writing that empty list would overwrite the
     // real index.json.
@@ -76,7 +76,7 @@ public sealed class StorageService
             _indexUnreadable = false;
             Log.Info($"Load: index={IndexPath} exists={File.Exists(IndexPath)}");
 
-            // Old index.json.corrupt-* files are kept only a few at a time (PLAN §14.1, §14.8).
+            // Old index.json.corrupt-* files are kept only a few at a time.
             PruneQuarantineFiles();
 
             // Ok with a null list means either no file or a file that deserialised to null.
@@ -85,7 +85,7 @@ public sealed class StorageService
             if (outcome == IndexOutcome.Unreadable)
             {
                 // Suppress the save and clean-up that would otherwise run after an empty load -
-                // each one would destroy data that is still intact on disk (§14.1).
+                // each one would destroy data that is still intact on disk.
                 _indexUnreadable = true;
                 Log.Error("Load: index.json exists but could not be read — history is NOT loaded. " +
                           "Saving is suspended this session so the existing index cannot be overwritten.", null);
@@ -96,7 +96,7 @@ public sealed class StorageService
             {
                 // Drop records whose payload file is gone (crash mid-write, manual deletion)
                 // and records with a malformed Id - an Id that is not plain hex must never reach
-                // the path-building code (PLAN §14.1, §14.4).
+                // the path-building code.
                 foreach (var item in loaded)
                 {
                     if (item is not null && HasValidId(item) && IsItemIntact(item))
@@ -134,7 +134,7 @@ public sealed class StorageService
 
     /// <summary>
     /// Reads <c>index.json</c> and says HOW the read ended, because "could not read it" and
-    /// "read it and it is corrupt" demand opposite actions (PLAN §14.1, §14.8).
+    /// "read it and it is corrupt" demand opposite actions.
     /// </summary>
     /// <remarks>
     /// <para><b>Corrupt</b> = the bytes came back and did not deserialise: the file is
@@ -224,14 +224,14 @@ public sealed class StorageService
 
     /// <summary>
     /// An Id must be 32 hexadecimal characters, which is what makes it safe to interpolate into
-    /// a file name (PLAN §14.1).
+    /// a file name.
     /// </summary>
     private static bool HasValidId(ClipItem item) =>
         Guid.TryParseExact(item.Id, "N", out _);
 
     /// <summary>Ids named by quarantined index copies (<c>index.json.corrupt-*</c>): their payloads
     /// may be the only remaining copy of that history, so the orphan sweep must skip them rather
-    /// than declare them orphans (PLAN §14.1).</summary>
+    /// than declare them orphans.</summary>
     private static void AddQuarantinedIds(HashSet<string> ids)
     {
         try
@@ -372,7 +372,7 @@ public sealed class StorageService
                 return null;
 
             // Normalise once: a frozen WriteableBitmap copy in a known pixel format, so
-            // both the hash and the stored PNG are deterministic (PLAN §12.5: binary
+            // both the hash and the stored PNG are deterministic (binary
             // content differences change the hash).
             var normalised = new WriteableBitmap(image);
             normalised.Freeze();
@@ -420,7 +420,7 @@ public sealed class StorageService
                 return null;
 
             // Hash the path list plus the size of each existing file (cheap to compute -
-            // files are never read for the hash, PLAN §12.6).
+            // files are never read for the hash).
             var existing = new List<string>();
             foreach (var p in paths)
             {
@@ -579,7 +579,7 @@ public sealed class StorageService
             // from the sweep, and the flag is cleared before Persist so the empty list is actually
             // written.
             DeleteQuarantineFiles();
-            CleanOrphanedStoreEntries(); // also sweeps payloads that only a quarantined index still named (PLAN §14.1)
+            CleanOrphanedStoreEntries(); // also sweeps payloads that only a quarantined index still named
             _indexUnreadable = false; // nothing left to protect
             Persist();
         }
@@ -604,7 +604,7 @@ public sealed class StorageService
     }
 
     /// <summary>Keeps a few of the newest <c>index.json.corrupt-*</c> copies in the data folder;
-    /// everything older is removed (PLAN §14.1). Ordinal sort on the same-format name IS
+    /// everything older is removed. Ordinal sort on the same-format name IS
     /// chronological here.</summary>
     private static void PruneQuarantineFiles(int keepNewest = 3)
     {
@@ -625,7 +625,7 @@ public sealed class StorageService
     // ----- Internals -----
 
     /// <summary>
-    /// PLAN §12.6: hashing happens first. A hash equal to the newest item is dropped; an older
+    /// Hashing happens first. A hash equal to the newest item is dropped; an older
     /// duplicate is moved to the head with a fresh CreatedAtUtc instead of adding a new item.
     /// </summary>
     private bool HandleDuplicate(string hash)
@@ -641,10 +641,10 @@ public sealed class StorageService
         if (older is not null)
         {
             _items.Remove(older);
-            // Moved to the head: the item was copied again just now (§12.6).
+            // Moved to the head: the item was copied again just now.
             older.CreatedAtUtc = DateTime.UtcNow;
             _items.Insert(0, older);
-            // The item count is unchanged, so no cap check is needed (PLAN §12.4).
+            // The item count is unchanged, so no cap check is needed.
             Persist();
             ItemsChanged?.Invoke();
             return true;
@@ -669,7 +669,7 @@ public sealed class StorageService
         {
             // `MaxHistoryItems` cannot be trusted this session (it reads as the default, not as
             // the user's value), so trimming against it could delete clips the user meant to
-            // keep (PLAN §14.4).
+            // keep.
             Log.Warn("EnforceCap skipped: settings could not be read this session, so " +
                      $"MaxHistoryItems is a default rather than the user's. {_items.Count} " +
                      "item(s) kept.", null);
@@ -690,7 +690,7 @@ public sealed class StorageService
 
     /// <summary>
     /// Deletes payloads for one item: its store file, any of its files in the recording working
-    /// folder, and its own folder under <see cref="SettingsService.StoreDir"/> (PLAN §16, §14.1).
+    /// folder, and its own folder under <see cref="SettingsService.StoreDir"/>.
     /// Originals outside those folders are never touched.
     /// </summary>
     private static void DeleteOwnedFiles(ClipItem item)
@@ -762,7 +762,7 @@ public sealed class StorageService
 
     /// <summary>
     /// Orphan sweep for the recording working folder: a working file is an orphan only when
-    /// <i>no index item references its path</i> (PLAN §16, §14.1). It never touches a store payload.
+    /// <i>no index item references its path</i>. It never touches a store payload.
     /// </summary>
     private void CleanOrphanedRecordTemp()
     {
@@ -798,8 +798,7 @@ public sealed class StorageService
     /// <summary>
     /// The item's own Id folder under the store root, or null when the Id is not a plain 32-hex
     /// value. The Guid check is the path guard itself: a forged index entry with a
-    /// traversal-shaped Id fails it, so no caller can ever act on an arbitrary directory
-    /// (PLAN §14.1, §14.4).
+    /// traversal-shaped Id fails it, so no caller can ever act on an arbitrary directory.
     /// </summary>
     private static string? GetOwnedSubDir(ClipItem item)
     {
@@ -882,7 +881,7 @@ public sealed class StorageService
                 fs.Flush(flushToDisk: true);
             }
             // On the same volume a crash either leaves the old index.json or the new one -
-            // never a half-written file (PLAN §14.1).
+            // never a half-written file.
             if (File.Exists(final))
                 File.Replace(tmp, final, null);
             else

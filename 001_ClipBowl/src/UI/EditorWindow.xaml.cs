@@ -36,7 +36,7 @@ namespace ClipBowl.UI
 {
     /// <summary>
     /// The editor window for an image item: a time-grouped filmstrip of the images copied around the opened
-    /// one, with one ink layer, text labels and an undo log per filmstrip entry (spec §3.1, §3.2). Stroke
+    /// one, with one ink layer, text labels and an undo log per filmstrip entry. Stroke
     /// changes are mirrored into each state's undo log and drive the per-entry edited indicators.
     /// The top toolbar holds the drawing tools: pen colors and sizes (each takes effect on the next
     /// stroke without changing the active tool), the tool group (Pen exclusive with Rectangle, Ellipse,
@@ -51,14 +51,13 @@ namespace ClipBowl.UI
     /// The filmstrip holds the run of images around the opened one whose neighbouring copy times lie
     /// within <see cref="SessionGap"/> of each other. A click selects an entry, Alt+click flips its
     /// multi-selection membership, Alt+drag range-selects and a plain drag drags the selection out as
-    /// files (spec §3.5). Each entry keeps its ink and undo log until the window closes; Undo / Clear /
+    /// files. Each entry keeps its ink and undo log until the window closes; Undo / Clear /
     /// Save target the current entry, Save all renders every edited entry to a new ClipBowl image, and
     /// filmstrip drag-out serves edited entries as rendered temp PNGs (originals untouched).
     /// </summary>
     public partial class EditorWindow : Window
     {
-        /// <summary>Neighbouring images copied within this time of each other belong to the same filmstrip
-        /// (spec §3.1).</summary>
+        /// <summary>Neighbouring images copied within this time of each other belong to the same filmstrip.</summary>
         private static readonly TimeSpan SessionGap = TimeSpan.FromMinutes(10);
 
         /// <summary>Font family used for both the live text editor and rendered text annotations, so their
@@ -143,7 +142,7 @@ namespace ClipBowl.UI
         /// </summary>
         private bool _committingEditBox;
 
-        // Filmstrip gesture state (spec §3.5): a plain click selects an entry; Alt+click flips its
+        // Filmstrip gesture state: a plain click selects an entry; Alt+click flips its
         // multi-selection membership; Alt+drag range-selects. A plain press that moves at least
         // MinimumHorizontalDragDistance or MinimumVerticalDragDistance drags the selection out via OLE as
         // FileDrop files. Escape during a range gesture restores the pre-gesture selection.
@@ -177,7 +176,7 @@ namespace ClipBowl.UI
         private int _stripRangeLo = -1, _stripRangeHi = -1;
 
         // Drag-out minimize state: while dragging out, the editor minimizes once the cursor leaves its
-        // screen rect so the drop target is revealed, and comes back when nothing was dropped (spec §11.3).
+        // screen rect so the drop target is revealed, and comes back when nothing was dropped.
         private bool _dragMinimized;
         /// <summary>
         /// Window state before the drag, used to bring the editor back when the drag ends with no
@@ -281,7 +280,7 @@ namespace ClipBowl.UI
                 _stateById.Remove(id);
             }
 
-            // Oldest to newest by CreatedAtUtc (spec §3.1).
+            // Oldest to newest by CreatedAtUtc.
             var images = _storage.Items
                 .Where(i => i.Type == ClipItemType.Image
                             && !string.IsNullOrEmpty(i.StoragePath)
@@ -299,7 +298,7 @@ namespace ClipBowl.UI
                 return;
             }
 
-            // Spec §3.1: extend the run in both directions while neighbouring images were copied within
+            // Extend the run in both directions while neighbouring images were copied within
             // SessionGap of each other.
             var lo = index; // scan leftward from the opened image
             // Example: images copied at minutes 0, 8, 25 and 30, with the last one opened, give
@@ -359,7 +358,7 @@ namespace ClipBowl.UI
         /// </summary>
         private bool SelectEntry(SessionEntry entry)
         {
-            // Spec §3.1 / §3.5: switching the selection commits in-progress text on the old thumb.
+            // Switching the selection commits in-progress text on the old thumb.
             CommitEditBox();
 
             // Full-resolution decode. A file that decoded as a thumbnail but fails here still
@@ -440,7 +439,7 @@ namespace ClipBowl.UI
             UpdateSaveButtons();
         }
 
-        /// <summary>Shows the filmstrip only when it holds one or more entries (spec §3.1).</summary>
+        /// <summary>Shows the filmstrip only when it holds one or more entries.</summary>
         private void UpdateFilmstrip()
         {
             FilmstripBar.Visibility = _session.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -561,7 +560,7 @@ namespace ClipBowl.UI
 
         // --- Toolbar handlers --------------------------------------------------------------------
 
-        /// <summary>Picking a color does not change the active tool (spec §12).</summary>
+        /// <summary>Picking a color does not change the active tool.</summary>
         private void OnSwatchChecked(object sender, RoutedEventArgs e)
         {
             // The color is read from the swatch's own Background brush, so the palette is defined
@@ -622,7 +621,7 @@ namespace ClipBowl.UI
             ApplyEditingModeForTool();
         }
 
-        /// <summary>Spec §3.2 "Eraser (independent toggle)": it overrides whatever drawing tool is active
+        /// <summary>The eraser is an independent toggle: it overrides whatever drawing tool is active
         /// until it is turned off again (or a drawing attribute is picked).</summary>
         private void OnEraserChecked(object sender, RoutedEventArgs e)
         {
@@ -757,7 +756,7 @@ namespace ClipBowl.UI
             }
         }
 
-        /// <summary>Spec §3.2 Ctrl+Z: removes the most recently committed operation on the current entry —
+        /// <summary>Ctrl+Z: removes the most recently committed operation on the current entry —
         /// an ink stroke, an arrow stroke with its label, or a label alone. Undo is also exposed through the
         /// Undo button.</summary>
         private void UndoLast()
@@ -820,8 +819,8 @@ namespace ClipBowl.UI
         /// </summary>
         private void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Spec §3.1: Escape closes, but a pending filmstrip multi-selection is cleared first. While a
-            // range-select gesture is active, Escape restores the selection it replaced (§3.5).
+            // Escape closes, but a pending filmstrip multi-selection is cleared first. While a
+            // range-select gesture is active, Escape restores the selection it replaced.
             if (e.Key == Key.Escape)
             {
                 // Escape is always consumed. Each press undoes only one level, in this order:
@@ -880,7 +879,7 @@ namespace ClipBowl.UI
             // untouched.
             if (Keyboard.Modifiers == ModifierKeys.Control)
             {
-                // Spec §3.2: Ctrl+Z removes the last drawing operation (every tool, including text/arrows),
+                // Ctrl+Z removes the last drawing operation (every tool, including text/arrows),
                 // but leaves a pending label's own text undo alone.
                 if (e.Key == Key.Z)
                 {
@@ -906,7 +905,7 @@ namespace ClipBowl.UI
             }
         }
 
-        // --- Drawing surface (spec §3.2) ---------------------------------------------------------
+        // --- Drawing surface ---------------------------------------------------------------------
 
         private void OnSurfaceMouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -932,7 +931,7 @@ namespace ClipBowl.UI
                         return;
                     }
 
-                    // Spec §3.1: clicking anywhere outside the box renders its text (not discards it).
+                    // Clicking anywhere outside the box renders its text (not discards it).
                     CommitEditBox();
                     // Handled so an outside click only commits. It does not also start a stroke, a
                     // shape or a new label.
@@ -945,7 +944,7 @@ namespace ClipBowl.UI
                 // which erases strokes.
                 if (EraserToggle.IsChecked == true)
                 {
-                    // Spec §3.2: the independent eraser removes a label whose bounding box covers the click.
+                    // The independent eraser removes a label whose bounding box covers the click.
                     if (TryEraseTextAt(pos))
                     {
                         // A label hit consumes the press, so the same click does not also erase a
@@ -1082,7 +1081,7 @@ namespace ClipBowl.UI
             }
         }
 
-        /// <summary>Commits a shape drag as a real ink stroke recorded in the undo log (spec §3.2). The Text+arrow
+        /// <summary>Commits a shape drag as a real ink stroke recorded in the undo log. The Text+arrow
         /// tool opens its label afterwards near the arrow's tail; the arrow's stroke then remains the
         /// matching undo entry so a single Ctrl+Z removes both.</summary>
         private void CommitShape(Point start, Point end)
@@ -1214,7 +1213,7 @@ namespace ClipBowl.UI
             return points;
         }
 
-        // Spec §3.2 ARROW GEOMETRY: fixed 56-degree spread between the two barbs, head length 22% of line
+        // Arrow geometry: fixed 56-degree spread between the two barbs, head length 22% of line
         // length clamped to 12-40 pixels.
         private static readonly double ArrowHeadCos = Math.Cos(28d * Math.PI / 180);
         /// <summary>
@@ -1266,7 +1265,7 @@ namespace ClipBowl.UI
         }
 
         /// <summary>Arrow as a five-point open polyline (tail, tip, left barb tip, tip, right barb tip), so
-        /// both barbs overlap the shaft end (spec §3.2 ARROW GEOMETRY). Null for a zero-length line.</summary>
+        /// both barbs overlap the shaft end. Null for a zero-length line.</summary>
         private static List<Point> ArrowPoints(Point tail, Point tip)
         {
             // A stack buffer feeds the same geometry routine that the preview uses, so the
@@ -1333,7 +1332,7 @@ namespace ClipBowl.UI
                 return;
             }
 
-            // Spec §3.2: drag preview updates only when the position changes.
+            // Drag preview updates only when the position changes.
             if (pos.X == _shapeLast.X && pos.Y == _shapeLast.Y)
             {
                 return;
@@ -1435,7 +1434,7 @@ namespace ClipBowl.UI
             _previewShape = null;
         }
 
-        // --- Text labels (spec §3.2 TEXT) --------------------------------------------------------
+        // --- Text labels -------------------------------------------------------------------------
 
         /// <summary>Fixed pixel font size per stroke width: up to 3 → 16, up to 7 → 24, wider → 36.</summary>
         private static double MapFontSize(double inkWidth)
@@ -1463,7 +1462,7 @@ namespace ClipBowl.UI
                 Math.Clamp(p.Y, 0, Math.Max(0, height)));
         }
 
-        /// <summary>Spec §3.2: a text click that would begin past the right edge or below the bottom edge is
+        /// <summary>A text click that would begin past the right edge or below the bottom edge is
         /// clamped to the last point where the caret is still visible.</summary>
         private Point ClampTextAnchor(Point p)
         {
@@ -1478,7 +1477,7 @@ namespace ClipBowl.UI
                 Math.Clamp(p.Y, 2, Math.Max(2, height - (fontSize * 1.5))));
         }
 
-        /// <summary>Spec §3.2 ARROW GEOMETRY: the text anchor sits 10 px beyond the arrow's tail along the
+        /// <summary>Arrow geometry: the text anchor sits 10 px beyond the arrow's tail along the
         /// reversed arrow axis and is lifted by about one line plus 8 px, so the label starts near the tail
         /// rather than over the arrow head. The text stays horizontal.</summary>
         private Point ComputeArrowTextAnchor(Point tail, Point tip)
@@ -1499,7 +1498,7 @@ namespace ClipBowl.UI
         }
 
         /// <summary>
-        /// Opens a wrapping text box at the clicked anchor (top-left corner) and focuses it (spec §3.2). A non-null
+        /// Opens a wrapping text box at the clicked anchor (top-left corner) and focuses it. A non-null
         /// <paramref name="linkedArrow"/> means the box opened right after an arrow
         /// stroke, so the label joins that arrow's undo entry on commit.
         /// </summary>
@@ -1610,7 +1609,7 @@ namespace ClipBowl.UI
         /// <summary>
         /// Renders the pending label onto the surface as a plain <see cref="TextBlock"/> with identical text, font and
         /// anchor, records it in the current entry, and removes the box (no-op when no box is open; re-entrancy
-        /// guarded because removing the box fires LostFocus). An empty box just disappears (spec §3.2; the
+        /// guarded because removing the box fires LostFocus). An empty box just disappears (the
         /// arrow, if any, stays).
         /// </summary>
         private void CommitEditBox()
@@ -1651,7 +1650,7 @@ namespace ClipBowl.UI
                 // reclamped here, because ClampTextAnchor already set it.
                 var rendered = anchor.Y;
                 var imageHeight = _currentBitmap?.PixelHeight ?? 0;
-                if (imageHeight > 0) // spec §3.2 vertical clamp mirrors the x-axis one
+                if (imageHeight > 0) // the vertical clamp mirrors the x-axis one
                 {
                     var height = MeasureAnnotationHeight(text, box.FontSize, anchor.X);
                     rendered = Math.Clamp(anchor.Y, 2, Math.Max(2, imageHeight - height - 2));
@@ -1726,7 +1725,7 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// Wrap width for text measurement and live wrapping: from the label's left edge to the image's right
-        /// edge, at least 80 px (spec §3.2). The editing TextBox wraps at its own
+        /// edge, at least 80 px. The editing TextBox wraps at its own
         /// <see cref="FrameworkElement.MaxWidth"/> and the rendered <see cref="TextBlock"/> wraps by
         /// <see cref="TextBlock.MaxWidth"/>.
         /// </summary>
@@ -1740,7 +1739,7 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// Laid-out height of <paramref name="text"/> rendered as the committed <see cref="TextBlock"/>
-        /// (wrapped at <see cref="TextAreaWidth"/>), used by the spec §3.2 vertical clamp at render time;
+        /// (wrapped at <see cref="TextAreaWidth"/>), used by the vertical clamp at render time;
         /// falls back to one line height when measurement fails.
         /// </summary>
         private double MeasureAnnotationHeight(string text, double fontSize, double x)
@@ -1821,7 +1820,7 @@ namespace ClipBowl.UI
             }
         }
 
-        /// <summary>Rebuilds the overlay for an entry's texts (spec §3.1) and drops the per-selection
+        /// <summary>Rebuilds the overlay for an entry's texts and drops the per-selection
         /// preview/edit references, which belong to the previous overlay.</summary>
         private void RebuildOverlay(ImageState state)
         {
@@ -1839,7 +1838,7 @@ namespace ClipBowl.UI
         }
 
         /// <summary>Eraser hit test: the topmost label whose rendered bounds (inflated 3 px) contain the click
-        /// loses its visual, annotation and undo record (spec §3.2). Containment uses the label's
+        /// loses its visual, annotation and undo record. Containment uses the label's
         /// laid-out size, or its desired size before layout.</summary>
         private bool TryEraseTextAt(Point pos)
         {
@@ -1901,7 +1900,7 @@ namespace ClipBowl.UI
             }
         }
 
-        // --- Filmstrip gestures (spec §3.5) ------------------------------------------------------
+        // --- Filmstrip gestures ------------------------------------------------------------------
 
         /// <summary>
         /// Press: record the entry under the cursor (DataContext is the <see cref="SessionEntry"/>) and
@@ -1940,7 +1939,7 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// Move (captured for the whole gesture): once the press has moved at least the system's minimum drag
-        /// distance on either axis, an Alt press becomes a range-select gesture (spec §3.5) and a plain press
+        /// distance on either axis, an Alt press becomes a range-select gesture and a plain press
         /// starts an OLE drag-out of the selection.
         /// </summary>
         private void OnStripMouseMove(object sender, MouseEventArgs e)
@@ -1972,7 +1971,7 @@ namespace ClipBowl.UI
 
                     if (!_stripAltPress)
                     {
-                        // Spec §3.5: a plain drag exports the pressed entry (or the multi-selection it
+                        // A plain drag exports the pressed entry (or the multi-selection it
                         // belongs to) as real files.
                         var pressed = _stripPressEntry;
                         // The reset releases the strip's capture before DoDragDrop takes over the
@@ -1998,7 +1997,7 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// Release: a range gesture just ends; otherwise a click selects the entry and Alt+click flips its
-        /// multi-selection membership (spec §3.5).
+        /// multi-selection membership.
         /// </summary>
         private void OnStripMouseUp(object sender, MouseButtonEventArgs e)
         {
@@ -2092,7 +2091,7 @@ namespace ClipBowl.UI
             }
         }
 
-        /// <summary>Spec §3.5: extend from the start entry to the hovered entry inclusive; entries outside the
+        /// <summary>Extend from the start entry to the hovered entry inclusive; entries outside the
         /// range restore their pre-gesture membership.</summary>
         private void UpdateRangeSelection(Point pos)
         {
@@ -2164,7 +2163,7 @@ namespace ClipBowl.UI
             return null;
         }
 
-        // --- Filmstrip drag-out (spec §3.5) ------------------------------------------------------
+        // --- Filmstrip drag-out ------------------------------------------------------------------
 
         /// <summary>
         /// Serializes the dragged selection — the pressed entry alone, or every multi-selected entry in strip
@@ -2269,7 +2268,7 @@ namespace ClipBowl.UI
                 // Reset for this drag, so a minimize from an earlier drag does not count.
                 _dragMinimized = false;
                 _dragPreState = WindowState;
-                // Spec §11.3: the editor stays in place while the pointer is over its own screen rect and
+                // The editor stays in place while the pointer is over its own screen rect and
                 // minimizes only once it leaves that rect.
                 _dragWindowRect = ComputeDragEscapeRect();
                 var effect = DragDropEffects.None;
@@ -2375,7 +2374,7 @@ namespace ClipBowl.UI
         /// <summary>
         /// Polled by the drag source while the drag is in flight: once the pointer has left
         /// <see cref="_dragWindowRect"/> (or no rect is known), the editor minimizes so the drop target is
-        /// revealed (spec §3.5, §11.3). Escape and an already minimized editor are left alone.
+        /// revealed. Escape and an already minimized editor are left alone.
         /// </summary>
         private void OnDragQueryContinue(object sender, QueryContinueDragEventArgs e)
         {
@@ -2522,7 +2521,7 @@ namespace ClipBowl.UI
             }
         }
 
-        // --- Save flows (spec §3.2 SAVE, §3.3 SAVE ALL) ------------------------------------------
+        // --- Save flows --------------------------------------------------------------------------
 
         private void OnSaveClick(object sender, RoutedEventArgs e)
         {
@@ -2534,7 +2533,7 @@ namespace ClipBowl.UI
             SaveAll();
         }
 
-        /// <summary>Spec §3.2 SAVE: renders the current entry alone, adds the composite as the newest clip and
+        /// <summary>Renders the current entry alone, adds the composite as the newest clip and
         /// puts it on the clipboard. Unedited entries are ignored; a failure leaves everything unchanged
         /// and gives no indication.</summary>
         private void SaveCurrent()
@@ -2570,11 +2569,11 @@ namespace ClipBowl.UI
             }
             catch (Exception)
             {
-                // Ignore: the clip set and clipboard stay unchanged; no indication is shown (spec §3.2).
+                // Ignore: the clip set and clipboard stay unchanged; no indication is shown.
             }
         }
 
-        /// <summary>Spec §3.3: renders each edited entry over its original and adds it as a new clip, then
+        /// <summary>Renders each edited entry over its original and adds it as a new clip, then
         /// flashes the number saved. "Nothing new" appears only when there were edited entries but none
         /// saved.</summary>
         private void SaveAll()
@@ -2629,11 +2628,11 @@ namespace ClipBowl.UI
             }
             catch (Exception)
             {
-                // Ignore: no indication is shown (spec §3.3).
+                // Ignore: no indication is shown.
             }
         }
 
-        /// <summary>Puts the rendered composite on the clipboard preserving BOTH the rendered image and the saved file path (spec §3.2/§3.3).</summary>
+        /// <summary>Puts the rendered composite on the clipboard preserving BOTH the rendered image and the saved file path.</summary>
         private void PutOnClipboard(BitmapSource rendered, ClipItem item)
         {
             try
@@ -2659,7 +2658,7 @@ namespace ClipBowl.UI
         }
 
         /// <summary>
-        /// Renders the image with its ink and texts flattened into one composite (spec §3.2 SAVE): the
+        /// Renders the image with its ink and texts flattened into one composite: the
         /// original bitmap at natural size, the ink via an off-screen <see cref="InkCanvas"/>, then the texts
         /// drawn in the committed-overlay style (font, color, wrapping).
         /// </summary>
@@ -2758,7 +2757,6 @@ namespace ClipBowl.UI
 
             SaveAllButton.IsEnabled = editedCount > 0;
 
-            // Spec §3.4.
             SaveAllButton.Visibility = _session.Count >= 2 ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -2867,7 +2865,7 @@ namespace ClipBowl.UI
             }
         }
 
-        /// <summary>Text label annotation anchored by its top-left corner in image pixels (spec §3.2 TEXT).</summary>
+        /// <summary>Text label annotation anchored by its top-left corner in image pixels.</summary>
         private sealed class TextAnnotation
         {
             public string Text { get; set; } = string.Empty;
@@ -2883,9 +2881,9 @@ namespace ClipBowl.UI
             public double FontSize { get; set; }
         }
 
-        /// <summary>Undo-log entry holding one committed operation's artefacts (spec §3.2): a drag shape's
+        /// <summary>Undo-log entry holding one committed operation's artefacts: a drag shape's
         /// stroke, a text commit's annotation, or — for the arrow+text tool — the arrow stroke plus a text
-        /// annotation its subsequent commit attaches here, so one Ctrl+Z removes both (spec §3.2 TEXT).</summary>
+        /// annotation its subsequent commit attaches here, so one Ctrl+Z removes both.</summary>
         private sealed class UndoEntry
         {
             /// <summary>
@@ -2917,7 +2915,7 @@ namespace ClipBowl.UI
         }
 
         /// <summary>
-        /// One filmstrip entry (spec §3.1): the image item, its live edit state, its thumbnail and its flags
+        /// One filmstrip entry: the image item, its live edit state, its thumbnail and its flags
         /// (anchored selection, multi-selection membership, edited indicator), bound by the strip's item
         /// template.
         /// </summary>
@@ -2952,7 +2950,7 @@ namespace ClipBowl.UI
             /// (74px when there is no thumbnail).</summary>
             public double ThumbWidth { get; }
 
-            /// <summary>Anchored single selection, distinct from multi-selection membership (spec §3.1).</summary>
+            /// <summary>Anchored single selection, distinct from multi-selection membership.</summary>
             public bool IsSelected
             {
                 get => _isSelected;
