@@ -408,12 +408,12 @@ namespace ClipBowl.Setup
             try
             {
                 List<string> roots = new List<string>();
-                string a = Environment.GetEnvironmentVariable("ProgramFiles");
+                string programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
                 // For a 32-bit process, ProgramW6432 names the 64-bit Program Files. The Contains
                 // check avoids scanning the same folder twice.
-                string b = Environment.GetEnvironmentVariable("ProgramW6432");
-                if (!string.IsNullOrEmpty(a)) roots.Add(a);
-                if (!string.IsNullOrEmpty(b) && !roots.Contains(b)) roots.Add(b);
+                string programW6432 = Environment.GetEnvironmentVariable("ProgramW6432");
+                if (!string.IsNullOrEmpty(programFiles)) roots.Add(programFiles);
+                if (!string.IsNullOrEmpty(programW6432) && !roots.Contains(programW6432)) roots.Add(programW6432);
 
                 foreach (string root in roots)
                 {

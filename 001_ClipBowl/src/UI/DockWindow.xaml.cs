@@ -1564,17 +1564,17 @@ public partial class DockWindow : Window
 
                 case ClipItemType.Files:
                 {
-                    var file = new StringCollection();
+                    var files = new StringCollection();
                     // Blank paths are skipped. A list with nothing left gives null, which means
                     // there is nothing to copy or drag.
                     foreach (var path in item.FilePaths)
                     {
                         if (!string.IsNullOrWhiteSpace(path))
-                            file.Add(path);
+                            files.Add(path);
                     }
 
-                    if (file.Count == 0) return null;
-                    data.SetFileDropList(file);
+                    if (files.Count == 0) return null;
+                    data.SetFileDropList(files);
                     break;
                 }
             }

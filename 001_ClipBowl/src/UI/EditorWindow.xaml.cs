@@ -186,7 +186,7 @@ namespace ClipBowl.UI
         /// <summary>
         /// Screen rect in device pixels that the cursor must leave before the editor minimizes.
         /// </summary>
-        private System.Windows.Rect _dragWindowRect;
+        private System.Windows.Rect _dragEscapeRect;
 
         // Flash feedback on Save / Save all buttons, restored by a one-shot timer.
         private readonly DispatcherTimer _flashTimer;
@@ -1648,19 +1648,19 @@ namespace ClipBowl.UI
                 // Example: on a 600 px image a label measuring 64 px tall anchored at Y 560 is
                 // placed at 534 (600 − 64 − 2), while one anchored at Y 100 stays there. X is not
                 // reclamped here, because ClampTextAnchor already set it.
-                var rendered = anchor.Y;
+                var y = anchor.Y;
                 var imageHeight = _currentBitmap?.PixelHeight ?? 0;
                 if (imageHeight > 0) // the vertical clamp mirrors the x-axis one
                 {
                     var height = MeasureAnnotationHeight(text, box.FontSize, anchor.X);
-                    rendered = Math.Clamp(anchor.Y, 2, Math.Max(2, imageHeight - height - 2));
+                    y = Math.Clamp(anchor.Y, 2, Math.Max(2, imageHeight - height - 2));
                 }
 
                 var ann = new TextAnnotation
                 {
                     Text = text,
                     X = anchor.X,
-                    Y = rendered,
+                    Y = y,
                     Color = (box.Foreground as SolidColorBrush)?.Color ?? _inkColor,
                     FontSize = box.FontSize
                 };
@@ -2270,7 +2270,7 @@ namespace ClipBowl.UI
                 _dragPreState = WindowState;
                 // The editor stays in place while the pointer is over its own screen rect and
                 // minimizes only once it leaves that rect.
-                _dragWindowRect = ComputeDragEscapeRect();
+                _dragEscapeRect = ComputeDragEscapeRect();
                 var effect = DragDropEffects.None;
                 // The handler is attached only for this drag and removed in the finally block.
                 // While DoDragDrop blocks, the drag source polls it.
@@ -2341,10 +2341,10 @@ namespace ClipBowl.UI
                 // Covering the screen means within 1 px of the screen bounds on both axes. A
                 // window that large would never let the cursor leave it, so the strip's area is
                 // used instead.
-                var viewportSized = !windowRect.IsEmpty
+                var coversScreen = !windowRect.IsEmpty
                     && windowRect.Width >= screen.Bounds.Width - 1
                     && windowRect.Height >= screen.Bounds.Height - 1;
-                if (!viewportSized)
+                if (!coversScreen)
                 {
                     return windowRect;
                 }
@@ -2373,7 +2373,7 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// Polled by the drag source while the drag is in flight: once the pointer has left
-        /// <see cref="_dragWindowRect"/> (or no rect is known), the editor minimizes so the drop target is
+        /// <see cref="_dragEscapeRect"/> (or no rect is known), the editor minimizes so the drop target is
         /// revealed. Escape and an already minimized editor are left alone.
         /// </summary>
         private void OnDragQueryContinue(object sender, QueryContinueDragEventArgs e)
@@ -2388,7 +2388,7 @@ namespace ClipBowl.UI
                 }
 
                 // An empty rect minimizes on the first poll.
-                if (!_dragWindowRect.IsEmpty)
+                if (!_dragEscapeRect.IsEmpty)
                 {
                     if (!NativeMethods.GetCursorPos(out var cursor))
                     {
@@ -2396,7 +2396,7 @@ namespace ClipBowl.UI
                     }
 
                     // Both the cursor and the rect are in device pixels.
-                    if (_dragWindowRect.Contains(cursor.X, cursor.Y))
+                    if (_dragEscapeRect.Contains(cursor.X, cursor.Y))
                     {
                         return;
                     }

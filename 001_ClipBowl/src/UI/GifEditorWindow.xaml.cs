@@ -42,7 +42,7 @@ namespace ClipBowl.UI
     public partial class GifEditorWindow : Window
     {
         /// <summary>The ceiling on the preview's height.</summary>
-        private const int PreviewHeight = 480;
+        private const int MaxPreviewHeight = 480;
 
         /// <summary>Below this the surface gets too small to draw an arrow's head on reliably.</summary>
         private const int MinPreviewHeight = 260;
@@ -891,14 +891,14 @@ namespace ClipBowl.UI
 
         /// <summary>
         /// The preview height that keeps the decoded frames within <see cref="PreviewBudgetBytes"/>, clamped
-        /// between <see cref="MinPreviewHeight"/> and <see cref="PreviewHeight"/>.
+        /// between <see cref="MinPreviewHeight"/> and <see cref="MaxPreviewHeight"/>.
         /// </summary>
         private static int ComputePreviewHeight(int sourceWidth, int sourceHeight, int sourceFrames)
         {
             try
             {
                 if (sourceWidth <= 0 || sourceHeight <= 0)
-                    return PreviewHeight;
+                    return MaxPreviewHeight;
                 // The frame count is capped at MaxPreviewFrames, which is all the loader will
                 // produce, and floored at 1 so the division below never divides by zero.
                 int frames = Math.Clamp(Math.Min(sourceFrames, MaxPreviewFrames), 1, MaxPreviewFrames);
@@ -908,7 +908,7 @@ namespace ClipBowl.UI
                 // shrink the divisor. For example 1920x1080 with 90 frames: 64MiB / (4 * 90 *
                 // 1.778) is about 104858, whose root rounds to 324, inside the clamp.
                 double height = Math.Sqrt(PreviewBudgetBytes / (4.0 * frames * Math.Max(0.01, aspect)));
-                return (int)Math.Round(Math.Clamp(height, MinPreviewHeight, PreviewHeight));
+                return (int)Math.Round(Math.Clamp(height, MinPreviewHeight, MaxPreviewHeight));
             }
             catch (Exception)
             {

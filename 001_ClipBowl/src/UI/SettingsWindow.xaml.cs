@@ -426,9 +426,9 @@ public partial class SettingsWindow : Window
                 // Only boxes whose text the user changed are checked here. If one of them can't be
                 // registered again even at its old value, both settings return to the old pair,
                 // which is registered once more with the result ignored.
-                var dockFailed = newDock != oldDock;   // only consider the ones the user typed
-                var snipFailed = newSnip != oldSnip;
-                if ((dockFailed && !restoredDock) || (snipFailed && !restoredSnip))
+                var dockChanged = newDock != oldDock;   // only consider the ones the user typed
+                var snipChanged = newSnip != oldSnip;
+                if ((dockChanged && !restoredDock) || (snipChanged && !restoredSnip))
                 {
                     s.DockHotkey = oldDock;
                     s.SnipHotkey = oldSnip;
@@ -597,7 +597,7 @@ public partial class SettingsWindow : Window
     // These controls write straight into Current.GameRecorder, exactly like the clipboard
     // controls above.
 
-    /// <summary>Stretch length as the slider label: whole seconds under a minute, minutes past it.</summary>
+    /// <summary>Replay length as the slider label: whole seconds under a minute, minutes past it.</summary>
     private static string FormatReplay(int seconds)
         => seconds < 60 ? $"{seconds} s"
            : seconds % 60 == 0 ? $"{seconds / 60} min"

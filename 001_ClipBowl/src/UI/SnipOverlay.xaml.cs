@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using ClipBowl.Interop;
-using ColorPoint = System.Windows.Point;
 
 namespace ClipBowl.UI
 {
@@ -80,12 +79,12 @@ namespace ClipBowl.UI
         /// Press position in window-local DIPs, which is the fixed corner of the selection; the
         /// other corner is the current or release position.
         /// </summary>
-        private ColorPoint _startDip;
+        private Point _startDip;
 
         // MouseMove only records the newest pointer position; the rendering hook
         // applies it at most once per frame, so a fast drag never queues more than
         // one layout per frame. The hook exists only while dragging.
-        private ColorPoint _pendingDip;
+        private Point _pendingDip;
         private bool _hasPendingPoint;
         private bool _renderHooked;
         /// <summary>
@@ -552,7 +551,7 @@ namespace ClipBowl.UI
         /// bands, border and badge from it. For example, start (100,50) and current (40,80) give
         /// x0=40, y0=50, w=60, h=30.
         /// </summary>
-        private void ApplySelection(ColorPoint currentDip)
+        private void ApplySelection(Point currentDip)
         {
             double x0 = Math.Min(_startDip.X, currentDip.X);
             double y0 = Math.Min(_startDip.Y, currentDip.Y);
@@ -645,7 +644,7 @@ namespace ClipBowl.UI
         /// Rect(Point, Point) normalises the two corners, so dragging in any direction gives a
         /// positive size. Start (100,80) and end (40,50) at scale 2 give x=80, y=100, w=120, h=60.
         /// </summary>
-        private void Complete(ColorPoint endDip)
+        private void Complete(Point endDip)
         {
             if (_finished) return;
             var rectDip = new Rect(_startDip, endDip);
