@@ -110,10 +110,9 @@ namespace ClipBowl.Setup
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(exePath);
                 if (!string.IsNullOrEmpty(info.FileVersion))
                 {
-                    string v = info.FileVersion.Split('.').Length == 4
+                    return info.FileVersion.Split('.').Length == 4
                         ? string.Join(".", info.FileVersion.Split('.'), 0, 3)
                         : info.FileVersion;
-                    return v;
                 }
             }
             catch { }

@@ -198,8 +198,6 @@ public sealed class StorageService
         // discarded - the Ids already in memory win on collision, because those are the copies
         // the user created after the failure.
         var captured = new List<ClipItem>(_items);
-        _items.Clear();
-        _items.AddRange(captured);
         if (loaded is not null)
         {
             // Ids are compared case-insensitively, matching the other Id sets in this class.

@@ -240,10 +240,9 @@ public sealed class DockTileVm : INotifyPropertyChanged
             if (!string.IsNullOrEmpty(ext))
             {
                 ext = ext.TrimStart('.').ToUpperInvariant();
-                var len = ext.Length;
                 // Extensions longer than 8 characters, or a bare trailing dot, fall back to the
                 // default tag; for example, ".jpeg" becomes "JPEG".
-                if (len is > 0 and <= 8)
+                if (ext.Length is > 0 and <= 8)
                     return ext;
             }
         }

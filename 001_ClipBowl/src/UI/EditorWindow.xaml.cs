@@ -1305,8 +1305,7 @@ namespace ClipBowl.UI
                 default:
                     // Arrow and TextArrow share a polyline whose points start empty and are filled
                     // by UpdatePreviewShape.
-                    var polyline = new Polyline { Points = new PointCollection(ArrowPointCount) };
-                    shape = polyline;
+                    shape = new Polyline { Points = new PointCollection(ArrowPointCount) };
                     break;
             }
 
@@ -1758,8 +1757,7 @@ namespace ClipBowl.UI
                 };
                 // Height is unbounded, so the result is the full wrapped height of the text.
                 tb.Measure(new Size(TextAreaWidth(x), double.PositiveInfinity));
-                var height = tb.DesiredSize.Height;
-                return height;
+                return tb.DesiredSize.Height;
             }
             catch (Exception)
             {
@@ -2132,9 +2130,8 @@ namespace ClipBowl.UI
                 // Example: six entries, press on index 4, pointer over index 1. Entries 1 to 4
                 // become multi-selected, and 0 and 5 take their pre-gesture membership. Moving
                 // back to index 3 shrinks the range to 3–4 and restores 1 and 2.
-                entry.IsMultiSelected = i >= lo && i <= hi
-                    ? true
-                    : _stripPreSelection != null && _stripPreSelection.Contains(_session[i]);
+                entry.IsMultiSelected = (i >= lo && i <= hi)
+                    || (_stripPreSelection != null && _stripPreSelection.Contains(entry));
             }
         }
 
@@ -2201,8 +2198,7 @@ namespace ClipBowl.UI
                     var storedPath = entry.Item.StoragePath;
                     // Edited means the state has any strokes or labels; the undo log is not
                     // consulted.
-                    var edited = entry.State.HasEdits;
-                    if (edited)
+                    if (entry.State.HasEdits)
                     {
                         // The current entry's bitmap is already in memory; other entries are
                         // decoded from their files.
@@ -2252,7 +2248,6 @@ namespace ClipBowl.UI
                     return;
                 }
 
-                // FileDrop for external targets, plus the marker that identifies the app's own data.
                 var dropList = new StringCollection();
                 foreach (var path in paths)
                 {

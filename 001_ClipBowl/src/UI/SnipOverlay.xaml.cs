@@ -395,10 +395,7 @@ namespace ClipBowl.UI
             // text reaches ToolbarRoot through the StackPanel and returns true, while a click on
             // FrameImage climbs to the window and returns false. A source that is not a
             // DependencyObject returns false.
-            var d = source as DependencyObject;
-            if (d == null) return false;
-
-            DependencyObject cur = d;   // walk up from the deepest element to the window
+            var cur = source as DependencyObject;   // walk up from the deepest element to the window
             while (cur != null)
             {
                 if (ReferenceEquals(cur, ToolbarRoot)) return true;
