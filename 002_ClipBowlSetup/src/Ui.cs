@@ -43,7 +43,7 @@ namespace ClipBowl.Setup
             // One pixel is trimmed so the anti-aliased edge stays inside the control.
             Rectangle track = new Rectangle(0, 0, Width - 1, Height - 1);
             using (GraphicsPath path = Gfx.RoundRect(track, Height / 2))
-            using (SolidBrush brush = new SolidBrush(Color.FromArgb(46, 50, 58)))
+            using (SolidBrush brush = new SolidBrush(Theme.Field))
                 g.FillPath(brush, path);
 
             // For example, a width of 301 at 40% gives round(300 × 0.4) = 120 pixels.

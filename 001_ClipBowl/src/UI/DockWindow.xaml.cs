@@ -805,7 +805,7 @@ public partial class DockWindow : Window
 
             // Cap the strip at screen width minus a 2 x 24 px margin, then
             // measure with the cap in effect.
-            PanelRoot.MaxWidth = Math.Max(380, waWidth - 48);
+            PanelRoot.MaxWidth = Math.Max(380, waWidth - 2 * ChromeSide);
             // Applies the new MaxWidth before measuring. RootGrid is then measured unconstrained,
             // so DesiredSize is its natural size within that cap.
             UpdateLayout();

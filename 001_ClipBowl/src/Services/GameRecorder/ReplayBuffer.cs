@@ -474,10 +474,9 @@ public sealed class ReplayBuffer : IDisposable
 
         // Keyframes on a hard segment grid — every segment starts at a keyframe, which is what
         // makes stream-copy concatenation possible.
-        sb.Append($"-g {fps * 2} ");
+        sb.Append($"-g {fps * SegmentSeconds} ");
         // n_forced counts the frames already forced, so keyframes fire at t = 0, 2, 4 … seconds.
-        // The -g cap above is fps*2 frames (120 at 60 fps), which equals one segment only while
-        // SegmentSeconds is 2.
+        // The -g cap above is one segment's frames (120 at 60 fps).
         sb.Append($"-force_key_frames expr:gte(t,n_forced*{SegmentSeconds}) ");
 
         sb.Append("-f segment ");
