@@ -92,7 +92,7 @@ public static class StartupService
             using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath, true);
             if (runKey == null)
             {
-                Log.Warn("StartupService.SetEnabled: could not open the Run key.", null);
+                Log.Warn("StartupService.SetEnabled: could not open the Run key.");
                 return false;
             }
 
@@ -101,7 +101,7 @@ public static class StartupService
                 var processPath = Environment.ProcessPath;
                 if (string.IsNullOrEmpty(processPath))
                 {
-                    Log.Warn("StartupService.SetEnabled: Environment.ProcessPath is empty.", null);
+                    Log.Warn("StartupService.SetEnabled: Environment.ProcessPath is empty.");
                     return false;
                 }
 

@@ -241,8 +241,8 @@ public sealed class StorageService
                     // The regex scans raw text because these copies failed to deserialise. Any
                     // "Id" property holding exactly 32 hex digits is still protected, even inside
                     // damaged JSON.
-                    foreach (System.Text.RegularExpressions.Match m in
-                        System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), "\"Id\"\\s*:\\s*\"([0-9a-fA-F]{32})\""))
+                    foreach (Match m in
+                        Regex.Matches(File.ReadAllText(file), "\"Id\"\\s*:\\s*\"([0-9a-fA-F]{32})\""))
                         ids.Add(m.Groups[1].Value);
                 }
                 catch (Exception) { }

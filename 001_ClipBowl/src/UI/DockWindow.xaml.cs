@@ -438,7 +438,7 @@ public partial class DockWindow : Window
                             HideDock();
                     }
                     catch { HideDock(); }
-                }), System.Windows.Threading.DispatcherPriority.Input);
+                }), DispatcherPriority.Input);
             }
             // Show or Activate may have hidden the dock, for example through Deactivated, or
             // started another animation. In that case no show animation is begun.
@@ -863,7 +863,7 @@ public partial class DockWindow : Window
         // move.
         base.OnDpiChanged(oldDpi, newDpi);
         if (_isDockVisible)
-            Dispatcher.BeginInvoke(new Action(ApplyPlacement), System.Windows.Threading.DispatcherPriority.Loaded);
+            Dispatcher.BeginInvoke(new Action(ApplyPlacement), DispatcherPriority.Loaded);
     }
 
     // ------------------------------------------------------- items & rebuild
@@ -1259,14 +1259,14 @@ public partial class DockWindow : Window
                     decoded++;
                     // The dictionary is only touched on the UI thread. TryAdd leaves an entry that
                     // Rebuild already added unchanged.
-                    Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                    Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                     {
                         _thumbCache.TryAdd(id, bmp);
                     }));
                 }
                 // Queued after every add at the same priority, so the dispatcher runs it last, and
                 // a visible dock rebuilds with the warmed cache.
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     Log.Info($"Warmed {decoded} thumbnail(s) in the background.");
                     if (_isDockVisible) Rebuild();

@@ -9,7 +9,6 @@
  * for Save, Save all and drag-out.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -19,7 +18,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Ink;
 using System.Windows.Media;
@@ -186,7 +184,7 @@ namespace ClipBowl.UI
         /// <summary>
         /// Screen rect in device pixels that the cursor must leave before the editor minimizes.
         /// </summary>
-        private System.Windows.Rect _dragEscapeRect;
+        private Rect _dragEscapeRect;
 
         // Flash feedback on Save / Save all buttons, restored by a one-shot timer.
         private readonly DispatcherTimer _flashTimer;
@@ -2319,7 +2317,7 @@ namespace ClipBowl.UI
         /// window rect, unless it covers the whole screen, in which case the filmstrip's screen rect inflated
         /// by 24 px is used instead.
         /// </summary>
-        private System.Windows.Rect ComputeDragEscapeRect()
+        private Rect ComputeDragEscapeRect()
         {
             // Falls back to this rect whenever the handle, the screen or the strip geometry is
             // unavailable.
@@ -2345,10 +2343,10 @@ namespace ClipBowl.UI
                 }
 
                 // PointToScreen returns device pixels, the same unit GetCursorPos reports.
-                var p0 = Filmstrip.PointToScreen(new System.Windows.Point(0, 0));
-                var p1 = Filmstrip.PointToScreen(new System.Windows.Point(
+                var p0 = Filmstrip.PointToScreen(new Point(0, 0));
+                var p1 = Filmstrip.PointToScreen(new Point(
                     Filmstrip.ActualWidth, Filmstrip.ActualHeight));
-                var r = new System.Windows.Rect(p0, p1);
+                var r = new Rect(p0, p1);
                 // Before layout the strip has no size, so the window rect is kept.
                 if (r.Width <= 0 || r.Height <= 0)
                 {
@@ -2411,7 +2409,7 @@ namespace ClipBowl.UI
         /// Window rect in device pixels (the unit GetCursorPos reports), clipped to the monitor's work area.
         /// Without a window handle it falls back to the window's DIP geometry scaled by its DPI.
         /// </summary>
-        private System.Windows.Rect TryGetWindowDeviceRect()
+        private Rect TryGetWindowDeviceRect()
         {
             try
             {
@@ -2420,33 +2418,33 @@ namespace ClipBowl.UI
                 {
                     // RECT edges are turned into a width and height, with negative sizes clamped
                     // to 0.
-                    var wr = new System.Windows.Rect(native.Left, native.Top,
+                    var wr = new Rect(native.Left, native.Top,
                         Math.Max(0, native.Right - native.Left), Math.Max(0, native.Bottom - native.Top));
                     if (NativeMethods.TryGetWorkArea(handle, out var workArea))
                     {
                         // Clipping to the work area leaves out any part of the window outside it.
-                        wr.Intersect(new System.Windows.Rect(workArea.Left, workArea.Top,
+                        wr.Intersect(new Rect(workArea.Left, workArea.Top,
                             Math.Max(0, workArea.Right - workArea.Left), Math.Max(0, workArea.Bottom - workArea.Top)));
                     }
 
                     // A window with no part in the work area yields an empty rect.
-                    return wr.IsEmpty ? System.Windows.Rect.Empty : wr;
+                    return wr.IsEmpty ? Rect.Empty : wr;
                 }
 
                 var w = ActualWidth;
                 var h = ActualHeight;
                 if (w <= 0 || h <= 0 || double.IsNaN(Left) || double.IsNaN(Top))
                 {
-                    return System.Windows.Rect.Empty;
+                    return Rect.Empty;
                 }
                 // Fallback from DIPs: at 150% scale a window with Left 100 and ActualWidth 800
                 // maps to X 150 and width 1200.
                 var dpi = VisualTreeHelper.GetDpi(this);
-                return new System.Windows.Rect(Left * dpi.DpiScaleX, Top * dpi.DpiScaleY, w * dpi.DpiScaleX, h * dpi.DpiScaleY);
+                return new Rect(Left * dpi.DpiScaleX, Top * dpi.DpiScaleY, w * dpi.DpiScaleX, h * dpi.DpiScaleY);
             }
             catch (Exception)
             {
-                return System.Windows.Rect.Empty;
+                return Rect.Empty;
             }
         }
 
@@ -2677,7 +2675,7 @@ namespace ClipBowl.UI
                     Height = height
                 };
 
-                container.Children.Add(new System.Windows.Controls.Image
+                container.Children.Add(new Image
                 {
                     Source = bitmap,
                     Stretch = Stretch.Fill
@@ -2720,8 +2718,8 @@ namespace ClipBowl.UI
 
                 // The container is never shown, so layout must be run by hand. Without it the
                 // elements have no size and render nothing.
-                container.Measure(new System.Windows.Size(width, height));
-                container.Arrange(new System.Windows.Rect(0, 0, width, height));
+                container.Measure(new Size(width, height));
+                container.Arrange(new Rect(0, 0, width, height));
                 container.UpdateLayout();
 
                 // Pbgra32 keeps any transparency of the original.

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ClipBowl.Interop;
 using ClipBowl.Services;
-using NativeMethods = ClipBowl.Interop.NativeMethods;
 
 namespace ClipBowl.UI
 {

@@ -3,11 +3,6 @@
  * value actually changes, so bound views update without redundant notifications.
  */
 using System.ComponentModel;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using ClipBowl.Interop;
-using ClipBowl.Services;
 
 namespace ClipBowl.UI;
 

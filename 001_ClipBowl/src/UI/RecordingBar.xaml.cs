@@ -147,7 +147,7 @@ public partial class RecordingBar : Window
                 // Collapsing after the fade frees the note's space, which shrinks the bar and
                 // triggers the SizeChanged recentring.
                 try { AudioNote.Visibility = Visibility.Collapsed; }
-                catch (Exception x) { Services.Log.Warn("RecordingBar note collapse failed: " + x.Message); }
+                catch (Exception x) { Log.Warn("RecordingBar note collapse failed: " + x.Message); }
             };
             AudioNote.BeginAnimation(UIElement.OpacityProperty, fadeOut);
         }

@@ -501,7 +501,7 @@ namespace ClipBowl.UI
             // The flag makes hooking idempotent, so the handler is attached at most once.
             if (_renderHooked) return;
             _renderHooked = true;
-            System.Windows.Media.CompositionTarget.Rendering += OnRendering;
+            CompositionTarget.Rendering += OnRendering;
         }
 
         private void UnhookRendering()
@@ -510,12 +510,12 @@ namespace ClipBowl.UI
             _renderHooked = false;
             // Clearing the pending flag drops any point not yet drawn.
             _hasPendingPoint = false;
-            System.Windows.Media.CompositionTarget.Rendering -= OnRendering;
+            CompositionTarget.Rendering -= OnRendering;
         }
 
         private void OnRendering(object sender, EventArgs e)
         {
-            if (e is System.Windows.Media.RenderingEventArgs re)
+            if (e is RenderingEventArgs re)
             {
                 // CompositionTarget.Rendering can fire more than once per composited
                 // frame; only act once per distinct frame timestamp.

@@ -9,7 +9,6 @@
  */
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Threading;
 using ClipBowl.Interop;
