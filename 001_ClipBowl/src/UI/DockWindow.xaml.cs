@@ -375,7 +375,6 @@ public partial class DockWindow : Window
             // replacement or restart of the animation.
             if (_isDockVisible)
             {
-                // Already up: re-summon just activates.
                 try { Activate(); } catch { }
                 return;
             }
@@ -1317,7 +1316,6 @@ public partial class DockWindow : Window
         // A press outside a tile arms nothing and clears any leftover press.
         if (sender is not FrameworkElement fe || fe.DataContext is not DockTileVm vm)
         {
-            // A press whose sender has no tile view-model as its DataContext arms nothing.
             _pressedVm = null;
             return;
         }
@@ -1717,7 +1715,6 @@ public partial class DockWindow : Window
     /// <summary>Per-tile delete button. Handled = true keeps the click out of the tile handlers.</summary>
     private void OnDeleteClick(object sender, RoutedEventArgs e)
     {
-        // Handled stops the click from also reaching tile handling.
         e.Handled = true;
         if (sender is not FrameworkElement fe || fe.DataContext is not DockTileVm vm) return;
 
